@@ -63,20 +63,18 @@ internal sealed class SettingsRegistration
         }
 
         configure(_options);
-        var options = _options;
-        System.ArgumentNullException.ThrowIfNull(options.Encoding, nameof(options.Encoding));
+        ArgumentNullException.ThrowIfNull(_options.Encoding, nameof(_options.Encoding));
         // The stored options are rebuilt with a cloned encoding and a copied key array, so later
         // changes to the objects the caller passed in don't reach loading.
-        var clonedEncoding = (System.Text.Encoding)options.Encoding.Clone();
         _options = new ConfigurationFileOptions
         {
-            Format = options.Format,
-            Encoding = clonedEncoding,
-            Protection = options.Protection,
-            EncryptionKey = options.EncryptionKey?.ToArray(),
-            KeyFilePath = options.KeyFilePath,
-            ProtectPlaintextOnLoad = options.ProtectPlaintextOnLoad,
-            Protector = options.Protector,
+            Format = _options.Format,
+            Encoding = (System.Text.Encoding)_options.Encoding.Clone(),
+            Protection = _options.Protection,
+            EncryptionKey = _options.EncryptionKey?.ToArray(),
+            KeyFilePath = _options.KeyFilePath,
+            ProtectPlaintextOnLoad = _options.ProtectPlaintextOnLoad,
+            Protector = _options.Protector,
         };
     }
 
